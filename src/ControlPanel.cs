@@ -254,12 +254,12 @@ internal sealed class ControlPanel : Form
             // match the screen.
             if (Desktop.GetForegroundWindow() != foreground || Desktop.GameFrame(foreground) != frame)
             { ResetReading(); return; }
-            var reading = signal?.Value;
+            var reading = signal?.value;
             var matched = reading is { } exact ? signatures.Match(exact) : null;
             lastScan.Text = reading is { } shown ? $"Last scan: {shown:N0} • {matched ?? "no exact match"}" : "Last scan: no readable signature • check the OCR box";
             // A fresh reading re-anchors the digit tracker. Otherwise the last digits are searched
             // for, and the label is hidden only after two misses in a row.
-            if (signal is { } fresh) { trackedDigits = new(bitmap, fresh.Box); displayedReading = fresh.Value; missedFrames = 0; }
+            if (signal is { } fresh) { trackedDigits = new(bitmap, fresh.area); displayedReading = fresh.value; missedFrames = 0; }
             else if (trackedDigits?.Locate(bitmap) is true) { missedFrames = 0; lastScan.Text = $"Last scan: tracking {displayedReading:N0} on the HUD"; }
             else if (++missedFrames >= 2) { trackedDigits = null; displayedReading = null; overlay.Hide(); }
             // The label is drawn only when the digits were found in this frame.
