@@ -144,7 +144,7 @@ public class PanelTests
     public void ScanShowsTheOreByTheHudNumberWhileTheGameIsInFront() => OnUiThread(() =>
     {
         var screen = Screen.PrimaryScreen!.Bounds;
-        using var picture = Frame(screen.Size, "12,720", new(1017, 397), 11, new(1002, 395));
+        using var picture = Frame(screen.Size, "12,720", new(1017, 395), 11, new(1002, 395));
         using var game = new Form { Text = "Star Citizen", FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = screen, BackgroundImage = picture };
         var panel = ShowPanel();
         var overlay = (Overlay)Field(panel, "overlay"); var status = (Label)Field(panel, "status"); var lastScan = (Label)Field(panel, "lastScan");
