@@ -12,7 +12,7 @@ internal sealed class Overlay : Form
 
     public Overlay()
     {
-        Text = "Mining Overlay label"; FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.Manual;
+        FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.Manual;
         ShowInTaskbar = false; TopMost = true; BackColor = Backdrop; Opacity = .95; Controls.Add(label);
     }
 

@@ -56,7 +56,7 @@ static void *listen_keys(void *unused)
     return unused;
 }
 
-static int connect(void)
+static int open_display(void)
 {
     static pthread_t listener;
     if (display) return 1;
@@ -70,7 +70,7 @@ int RegisterHotKey(Window window, int id, unsigned int modifiers, unsigned int k
 {
     KeySym symbol = key >= 'A' && key <= 'Z' ? XK_a + key - 'A' : key >= '0' && key <= '9' ? XK_0 + key - '0'
                   : key >= 112 && key <= 135 ? XK_F1 + key - 112 : NoSymbol;
-    if (symbol == NoSymbol || !connect()) return 0;
+    if (symbol == NoSymbol || !open_display()) return 0;
     Hotkey hotkey = { window, id, 1, 0, modifiers, key, (modifiers & MOD_ALT ? Mod1Mask : 0)
                       | (modifiers & MOD_CONTROL ? ControlMask : 0) | (modifiers & MOD_SHIFT ? ShiftMask : 0),
                       XKeysymToKeycode(display, symbol) };
@@ -88,7 +88,7 @@ int RegisterHotKey(Window window, int id, unsigned int modifiers, unsigned int k
 
 int UnregisterHotKey(Window window, int id)
 {
-    if (!connect()) return 0;
+    if (!open_display()) return 0;
     XErrorHandler old = begin();
     int found = 0;
     for (int i = 0; i < 32; i++)
@@ -104,7 +104,7 @@ intptr_t GetForegroundWindow(void)
     Window focus, root, child;
     int revert, x, y;
     unsigned int mask;
-    if (!connect()) return 0;
+    if (!open_display()) return 0;
     XErrorHandler old = begin();
     XGetInputFocus(display, &focus, &revert);
     if (focus == PointerRoot && XQueryPointer(display, DefaultRootWindow(display), &root, &child, &x, &y, &x, &y, &mask)) focus = child;
@@ -116,7 +116,7 @@ int GetWindowText(Window window, uint16_t *text, int count)
 {
     char *name = NULL;
     int length = 0;
-    if (count <= 0 || !connect()) return 0;
+    if (count <= 0 || !open_display()) return 0;
     XErrorHandler old = begin();
     while (window && !(XFetchName(display, window, &name) && name)) {
         Window root, parent, *children;
@@ -136,7 +136,7 @@ int GetClientRect(Window window, Rect *rect)
     Window root;
     int x, y;
     unsigned int width = 0, height = 0, border, depth;
-    if (!connect()) return 0;
+    if (!open_display()) return 0;
     XErrorHandler old = begin();
     int ok = XGetGeometry(display, window, &root, &x, &y, &width, &height, &border, &depth);
     *rect = (Rect){ 0, 0, (int)width, (int)height };
@@ -146,7 +146,7 @@ int GetClientRect(Window window, Rect *rect)
 int ClientToScreen(Window window, Point *point)
 {
     Window child;
-    if (!connect()) return 0;
+    if (!open_display()) return 0;
     XErrorHandler old = begin();
     int ok = XTranslateCoordinates(display, window, DefaultRootWindow(display), point->x, point->y, &point->x, &point->y, &child);
     return end(old) && ok;
