@@ -18,8 +18,8 @@ internal sealed class HudDigits
         // The ink is the mean colour of the pixels brighter than halfway between the area's darkest
         // and brightest.
         var pixels = Enumerable.Range(0, area.Width * area.Height).Select(i => image.GetPixel(area.X + i % area.Width, area.Y + i / area.Width)).ToList();
-        var threshold = pixels.Count == 0 ? 0 : (pixels.Min(Brightness) + pixels.Max(Brightness)) / 2;
-        var ink = pixels.Where(pixel => Brightness(pixel) > threshold).DefaultIfEmpty(Color.Black).ToList();
+        var threshold = pixels.Count == 0 ? 0 : (pixels.Min(pixel => pixel.GetBrightness()) + pixels.Max(pixel => pixel.GetBrightness())) / 2;
+        var ink = pixels.Where(pixel => pixel.GetBrightness() > threshold).DefaultIfEmpty(Color.Black).ToList();
         Ink = Color.FromArgb((int)ink.Average(pixel => pixel.R), (int)ink.Average(pixel => pixel.G), (int)ink.Average(pixel => pixel.B));
         mask = new bool[area.Width, area.Height];
         for (var i = 0; i < pixels.Count; i++)
@@ -60,6 +60,4 @@ internal sealed class HudDigits
     }
 
     private bool IsInk(Color pixel) => Math.Abs(pixel.R - Ink.R) + Math.Abs(pixel.G - Ink.G) + Math.Abs(pixel.B - Ink.B) < Tolerance;
-
-    private static float Brightness(Color pixel) => pixel.GetBrightness();
 }

@@ -12,8 +12,6 @@ namespace MiningOverlay.Tests
 {
     internal static class Harness
     {
-        internal static readonly Color Amber = Color.FromArgb(246, 208, 126);
-
         /// <summary>Settings go to a folder of the tests' own (LocalApplicationData is XDG_DATA_HOME under Mono).</summary>
         [ModuleInitializer]
         internal static void Sandbox() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), $"overlay-tests-{Guid.NewGuid():N}"));
@@ -85,7 +83,7 @@ namespace MiningOverlay.Tests
         {
             var frame = new Bitmap(size.Width, size.Height);
             using var graphics = Graphics.FromImage(frame);
-            using var ink = new SolidBrush(Amber);
+            using var ink = new SolidBrush(Color.FromArgb(246, 208, 126));
             using var font = new Font("DejaVu Sans Condensed", pixels, GraphicsUnit.Pixel);
             graphics.Clear(Color.FromArgb(12, 16, 22));
             if (marker is { } corner)

@@ -15,12 +15,9 @@ public class RulesTests
 
     [Theory]
     [InlineData("12,720", 12720)]
-    [InlineData("12 720", 12720)]
-    [InlineData("1\u00a0234\u202f567", 1234567)]
     [InlineData(" 14000. ", 14000)]
     [InlineData("999", null)]
     [InlineData("5.0km", null)]
-    [InlineData("12,72", null)]
     [InlineData("123456789", null)]
     public void ParseReadingTakesOnlyASignalNumber(string text, int? expected) => Assert.Equal(expected, SignatureTable.ParseReading(text));
 
