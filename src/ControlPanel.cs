@@ -54,8 +54,9 @@ internal sealed class ControlPanel : Form
         ClientSize = new Size(500, 490); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; KeyPreview = true;
         BackColor = HudTheme.Background; ForeColor = HudTheme.Text;
         HandleCreated += (_, _) => HudTheme.ApplyTitleBar(this);
-        // A missing file or a JSON "null" both fall back to default settings.
-        settings = File.Exists(Settings.PathOnDisk) ? JsonSerializer.Deserialize<Settings>(File.ReadAllText(Settings.PathOnDisk)) ?? new() : new();
+        // A missing file, a JSON "null" or malformed JSON all fall back to default settings.
+        try { settings = File.Exists(Settings.PathOnDisk) ? JsonSerializer.Deserialize<Settings>(File.ReadAllText(Settings.PathOnDisk)) ?? new() : new(); }
+        catch (JsonException) { settings = new(); }
         signatures = SignatureTable.Load(); ocr = Desktop.CreateOcr(); overlay = new(); timer = new() { Interval = 300 };
         var content = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(14, 8, 14, 4), AutoScroll = true };
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2 };

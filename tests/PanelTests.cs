@@ -30,12 +30,14 @@ public class PanelTests
     });
 
     [Fact]
-    public void MissingOrNullSettingsFallBackToTheDefaults() => OnUiThread(() =>
+    public void MissingNullOrMalformedSettingsFallBackToTheDefaults() => OnUiThread(() =>
     {
         Assert.Equal("MISC Prospector", ((ComboBox)Field(ShowPanel(), "ships")).SelectedItem);
         Directory.CreateDirectory(Path.GetDirectoryName(Settings.PathOnDisk)!);
         File.WriteAllText(Settings.PathOnDisk, "null");
         Assert.Equal("Ctrl + Shift + M", ((Label)Field(ShowPanel(), "shortcut")).Text);
+        File.WriteAllText(Settings.PathOnDisk, "{\"Ship\": \"ARGO MOLE\", \"Ships\": {\"ARGO");
+        Assert.Equal("MISC Prospector", ((ComboBox)Field(ShowPanel(), "ships")).SelectedItem);
     });
 
     [Fact]
