@@ -53,15 +53,15 @@ static class SignalMarker
             var scale = Math.Clamp(viewportHeight / 1440.0 * factor, 0.5, 2.5);
             var width = (int)Math.Round(Shape[0].Length * scale);
             var height = (int)Math.Round(Shape.Length * scale);
-            var dark = new List<Point>();
-            var brightRings = new List<Point>();
+            var artwork = new List<Point>();
+            var background = new List<Point>();
             for (var y = 0; y < height; y++)
                 for (var x = 0; x < width; x++)
                 {
                     // Nearest-neighbour sampling; the clamp keeps rounded-up sizes inside the
                     // template.
                     var source = Shape[Math.Min((int)(y / scale), Shape.Length - 1)][Math.Min((int)(x / scale), Shape[0].Length - 1)];
-                    (source == '#' ? dark : brightRings).Add(new Point(x, y));
+                    (source == '#' ? artwork : background).Add(new Point(x, y));
                 }
 
             for (var top = 0; top <= image.Height - height; top++)
@@ -75,13 +75,13 @@ static class SignalMarker
                         continue;
 
                     var offset = top * image.Width + left;
-                    var darkMatches = dark.Count(p => bright[offset + p.Y * image.Width + p.X]);
+                    var artworkMatches = artwork.Count(p => bright[offset + p.Y * image.Width + p.X]);
                     // Windows are skipped unless at least 69% of '#' cells are bright.
-                    if (darkMatches < dark.Count * 0.69)
+                    if (artworkMatches < artwork.Count * 0.69)
                         continue;
 
-                    var brightMatches = brightRings.Count(p => !bright[offset + p.Y * image.Width + p.X]);
-                    var score = 0.65 * darkMatches / dark.Count + 0.35 * brightMatches / brightRings.Count;
+                    var backgroundMatches = background.Count(p => !bright[offset + p.Y * image.Width + p.X]);
+                    var score = 0.65 * artworkMatches / artwork.Count + 0.35 * backgroundMatches / background.Count;
                     if (score <= best)
                         continue;
 
