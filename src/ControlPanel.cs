@@ -168,8 +168,7 @@ internal sealed class ControlPanel : Form
         // A lone modifier press is ignored while waiting for the key that completes the
         // combination.
         if (e.KeyCode is Keys.ShiftKey or Keys.ControlKey or Keys.Menu) return;
-        // Same bit values as ModControl, ModShift and ModAlt.
-        uint mods = (uint)((e.Control ? 2 : 0) | (e.Shift ? 4 : 0) | (e.Alt ? 1 : 0));
+        uint mods = (e.Control ? ModControl : 0) | (e.Shift ? ModShift : 0) | (e.Alt ? ModAlt : 0);
         if (mods == 0) { shortcut.Text = "Include Ctrl, Shift, or Alt"; return; }
         var next = activeHotkey == HotkeyToggle ? HotkeyStandby : HotkeyToggle;
         // The new combination goes under the unused id first; if that fails, the current hotkey
