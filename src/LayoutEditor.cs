@@ -13,7 +13,7 @@ internal sealed class LayoutEditor : Form {
     bar.Controls.AddRange([save, cancel, new Label { AutoSize = true, Padding = new(0, 7, 0, 0), ForeColor = HudTheme.Text, Text = "Drag the blue OCR box and green text independently. Drag the white corner to resize." }]);
     Controls.AddRange([bar, preview, region]); region.Controls.Add(grip); grip.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
     // An origin-based frame gives the box in the editor's own client coordinates.
-    var r = profile.Crop(new(Point.Empty, frame.Size)); region.Bounds = r; grip.Location = new(region.Width - grip.Width, region.Height - grip.Height);
+    region.Bounds = profile.Crop(new(Point.Empty, frame.Size)); grip.Location = new(region.Width - grip.Width, region.Height - grip.Height);
     // LabelX stores the label's horizontal centre, so half its width is subtracted here and added
     // back when saving.
     preview.Location = new((int)(profile.LabelX * frame.Width) - preview.PreferredWidth / 2, (int)(profile.LabelY * frame.Height));
