@@ -45,7 +45,7 @@ static class Program
     /// over fallback. An empty area means no reading, marker false.
     /// </summary>
     internal static async Task<((int value, Rectangle area)? value, bool marker, Rectangle area)> ReadSignal(
-        Windows.Media.Ocr.OcrEngine? engine, Bitmap bitmap, int height,
+        OcrEngine? engine, Bitmap bitmap, int height,
         Rectangle fallback, CancellationToken cancellation = default)
     {
         var markerArea = SignalMarker.NumberArea(bitmap, height);
@@ -69,11 +69,10 @@ static class Program
         try
         {
             var table = SignatureTable.Load();
-            var signalPassed = table.Match(19200) == "6x Savrilium / 5x Aslarite ?";
+            var collisionPassed = table.Match(19200) == "6x Savrilium / 5x Aslarite ?";
             using var bitmap = new Bitmap(image);
-            var start = new Profile(0.4970703125, 0.3446180555555556, 0.0185546875, 0.014756944444444444,
-                0.50634765625, 0.3611111111111111).Crop(new Rectangle(Point.Empty, bitmap.Size));
-            using var sample = bitmap.Clone(start, PixelFormat.Format32bppArgb);
+            var box = new Profile().Crop(new Rectangle(Point.Empty, bitmap.Size));
+            using var sample = bitmap.Clone(box, PixelFormat.Format32bppArgb);
             var ocr = Desktop.CreateOcr() ?? throw new InvalidOperationException("Windows OCR language missing.");
             var result = Desktop.Read(ocr, sample, default, false).GetAwaiter().GetResult();
             var text = result.Text;
@@ -91,7 +90,7 @@ static class Program
                     && inspector.Ink.GetBrightness() > .35;
             }
             var passed = title && table.Match(12720) == "3x Copper" && table.Match(14000) is null
-                && signalPassed && !SignatureTable.ParseReading("5.0km").HasValue && numberFound;
+                && collisionPassed && !SignatureTable.ParseReading("5.0km").HasValue && numberFound;
             if (passed)
             {
                 reading = Desktop.FindReading(contrast);
